@@ -123,7 +123,17 @@ namespace UpdateNotification
 
             WebClient client = new WebClient();
             client.Credentials = CredentialCache.DefaultCredentials; //指定网络证书
-            Byte[] data = client.DownloadData(strUrl);       //下载数据
+            Byte[] data;
+            // A page that cannot be fetched is treated as offline.
+            try
+            {
+                data = client.DownloadData(strUrl);       //下载数据
+            }
+            catch (WebException)
+            {
+                Application.Run(f3);
+                return 1;
+            }
             string strResult = (Encoding.UTF8).GetString(data);    //缓冲编码，解决乱码问题
             // The download link is taken from the last href before the marker attribute, then the
             // package number from between "sp" and ".exe\"" in that link.

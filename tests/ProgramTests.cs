@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -95,6 +96,23 @@ namespace UpdateNotification.Tests
         {
             Assert.Equal(1, RunMain(true, out string strShown));
             Assert.Equal("Form3", strShown);
+        }
+
+        [Fact]
+        public void PageNotFetched_ShowsOfflineForm_Returns1()
+        {
+            File.WriteAllText("ver.txt", "SoftPaq Number: SP12345\r\n");
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1"); // nothing listens there
+            try
+            {
+                Assert.Equal(1, RunMain(false, out string strShown));
+                Assert.Equal("Form3", strShown);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
         }
 
         [Fact]
