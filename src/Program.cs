@@ -20,7 +20,7 @@ namespace UpdateNotification
             INTERNET_CONNECTION_CONFIGURED = 0x40,
         }
 
-        [DllImport("winInet.dll ")]
+        [DllImport("winInet.dll")]
         static extern bool InternetGetConnectedState(ref int Flag, int dwReserved);
 
         /// <summary>
