@@ -45,7 +45,7 @@ namespace UpdateNotification
             }
 
             int iBpos = -1;
-            int iWhile = -1;
+            int iLastBpos = -1;
 
             while (true)
             {
@@ -58,18 +58,18 @@ namespace UpdateNotification
                 }
                 else
                 {
-                    iWhile = iBpos;
+                    iLastBpos = iBpos;
                 }
             }
 
-            if (iWhile == -1)
+            if (iLastBpos == -1)
             {
                 return "";
             }
 
             // Length excludes both markers, so for TxtStr "x sp123.exe\"" with "sp" and ".exe\""
             // the result is "123".
-            return TxtStr.Substring(iWhile + FirstStr.Length, iEpos - iWhile - FirstStr.Length);
+            return TxtStr.Substring(iLastBpos + FirstStr.Length, iEpos - iLastBpos - FirstStr.Length);
         }
 
         static int GetVersionNumber(string url)
@@ -157,10 +157,10 @@ namespace UpdateNotification
             string[] strLines = File.ReadAllLines(strFilePath, Encoding.Default);
             foreach (string s in strLines)
             {
-                string strPath = GetStr(s, "SoftPaq Number: SP", "");
+                string strRecordedVersion = GetStr(s, "SoftPaq Number: SP", "");
                 // Comparison is ordinal and exact, so any difference, including an empty page
                 // result against a recorded number, shows the update form.
-                if (strPath.Length != 0 && strPath.CompareTo(strSPVersion) == 0)
+                if (strRecordedVersion.Length != 0 && strRecordedVersion.CompareTo(strSPVersion) == 0)
                 {
                     bExistsVer = true;
                     break;
