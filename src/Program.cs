@@ -158,8 +158,8 @@ namespace UpdateNotification
             foreach (string s in strLines)
             {
                 string strRecordedVersion = GetStr(s, "SoftPaq Number: SP", "");
-                // Comparison is ordinal and exact, so any difference, including an empty page
-                // result against a recorded number, shows the update form.
+                // Any difference, including an empty page result against a recorded number, shows
+                // the update form.
                 if (strRecordedVersion.Length != 0 && strRecordedVersion.CompareTo(strSPVersion) == 0)
                 {
                     bExistsVer = true;
