@@ -74,9 +74,7 @@ namespace UpdateNotification
 
         static int GetVersionNumber(string url)
         {
-            int vsnNumber = 0;
-
-            return vsnNumber;
+            return 0;
         }
 
         [STAThread]
@@ -134,7 +132,7 @@ namespace UpdateNotification
                 Application.Run(f3);
                 return 1;
             }
-            string strResult = (Encoding.UTF8).GetString(data);    //缓冲编码，解决乱码问题
+            string strResult = Encoding.UTF8.GetString(data);    //缓冲编码，解决乱码问题
             // The download link is taken from the last href before the marker attribute, then the
             // package number from between "sp" and ".exe\"" in that link.
             string strExeUrl = GetStr(strResult, "href=\"", "data-metrics-title=\"download-4-in-1-key\">");
